@@ -269,7 +269,7 @@ public partial class MainWindow : Window
 
         switch (p.Stage)
         {
-        case PatchStage.ListIndex:
+        case PatchStage.Manifest:
             _statusText = () => L.T("FileList");
             StatusText.Text = _statusText();
             SetProgress(() => Size(p.Done));
