@@ -251,6 +251,89 @@ public partial class MainWindow : Window
         cts?.Cancel();
     }
 
+    private async void StartPatch()
+    {
+        // Without a folder there is nothing to patch; Play then opens the install screen.
+        if (_settings.GameDir.Length == 0)
+        {
+            SetState(PlayState.NeedFolder, () => L.T("ChooseFolder"));
+            return;
+        }
+
+        StopPatch();
+        var cts = _patchCts = new CancellationTokenSource();
+        _lastStage = null;
+        Bar.Value = 0;
+        SetState(PlayState.Working, () => L.T("FileList"));
+        try
+        {
+            var written = await new Patcher(_api.Http, _settings.GameDir, _settings.Theme)
+                .RunAsync(new Progress<PatchProgress>(OnPatchProgress), cts.Token);
+            // A patch stopped by StopPatch no longer owns the field and leaves the screen alone.
+            if (_patchCts != cts)
+                return;
+            Bar.Value = 1;
+            SetProgress(() => "");
+            SetState(PlayState.Ready, () => L.T(written switch { null => "NoUpdates", 0 => "AllChecked", _ => "Ready" }));
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or LauncherException
+            or IOException or UnauthorizedAccessException)
+        {
+            if (_patchCts != cts)
+                return;
+            // Cancelled while it still owns the field means Pause from Play.
+            if (ex is OperationCanceledException)
+                SetState(PlayState.Paused, () => L.T("Paused"));
+            else if (ex is HttpRequestException http)
+                SetState(PlayState.Failed, () => L.T("UpdateServerError",
+                    http.StatusCode is { } code ? L.T("ErrCode", (int)code) : ""));
+            else
+                SetState(PlayState.Failed, () => ex.Message);
+        }
+    }
+
+    private async Task LaunchAsync()
+    {
+        var exe = Path.Combine(_settings.GameDir, Config.GameExe);
+        if (!File.Exists(exe))
+        {
+            SetState(PlayState.Failed, () => L.T("NotFound", exe));
+            return;
+        }
+
+        // Every start signs in afresh, since the game needs a new token.
+        SetState(PlayState.Ready, () => L.T("SigningIn"));
+        LoginReply reply;
+        try
+        {
+            reply = await _api.LoginAsync(_username, _password);
+        }
+        catch (LauncherException ex) when (ex.AuthFailed)
+        {
+            // The password no longer works, so it is forgotten as on sign-out.
+            _password = "";
+            _settings = _settings with { SavedPassword = "" };
+            SaveSettings();
+            ShowLogin(L.T("PasswordRejected"));
+            return;
+        }
+        catch (Exception ex) when (ex is LauncherException or HttpRequestException or OperationCanceledException)
+        {
+            // The state stays Ready, so Play tries again.
+            SetState(PlayState.Ready, () => ex.Message);
+            return;
+        }
+
+        // False while the game has not written its system.cfg yet.
+        var langApplied = GameLocale.Apply(SelectedLanguage());
+        Process.Start(new ProcessStartInfo(exe,
+            $"-t +auth_ip {reply.Host} -auth_port {reply.Port} -uid {reply.Username} -token {reply.Token}")
+        {
+            WorkingDirectory = Path.GetDirectoryName(exe)!,
+        });
+        SetState(PlayState.Ready, () => L.T(langApplied ? "Launched" : "LaunchedLangLater"));
+    }
+
     private void OnPatchProgress(PatchProgress p)
     {
         Bar.Value = p.Fraction;
