@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace AAEmuLauncher;
 
@@ -21,18 +20,12 @@ internal sealed partial class Patcher {
         var buffer = new byte[64 * 1024];
 
         for (var attempt = 1; ; attempt++) {
-            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            string hash;
             try {
                 using var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
                 resp.EnsureSuccessStatusCode();
                 await using var src = await resp.Content.ReadAsStreamAsync(ct);
-                await using var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
-                int n;
-                while ((n = await src.ReadAsync(buffer, ct)) > 0) {
-                    await dst.WriteAsync(buffer.AsMemory(0, n), ct);
-                    sha.AppendData(buffer, 0, n);
-                    addBytes(n);
-                }
+                hash = await WritePartAsync(src, part, buffer, addBytes, ct);
             } catch (Exception ex) when (ex is HttpRequestException or HttpIOException) {
                 // A network error is tried again; on the last try it passes up with its status code.
                 File.Delete(part);
@@ -40,7 +33,7 @@ internal sealed partial class Patcher {
                 continue;
             }
 
-            if (string.Equals(Convert.ToHexStringLower(sha.GetHashAndReset()), f.Sha256, StringComparison.OrdinalIgnoreCase)) {
+            if (string.Equals(hash, f.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 File.Move(part, local, overwrite: true);
                 return;
             }

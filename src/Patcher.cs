@@ -338,16 +338,7 @@ internal sealed partial class Patcher {
             var local = LocalPath(f.Path);
             var part = local + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(local)!);
-            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024)) {
-                int n;
-                while ((n = await entry.DataStream.ReadAsync(buffer, ct)) > 0) {
-                    await dst.WriteAsync(buffer.AsMemory(0, n), ct);
-                    sha.AppendData(buffer, 0, n);
-                    addBytes(n);
-                }
-            }
-            var hash = Convert.ToHexStringLower(sha.GetHashAndReset());
+            var hash = await WritePartAsync(entry.DataStream, part, buffer, addBytes, ct);
             if (!string.Equals(hash, f.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 // Left owed, so the per-file route fetches it again.
                 File.Delete(part);
@@ -358,6 +349,23 @@ internal sealed partial class Patcher {
             File.Move(part, local, overwrite: true);
             fileDone(f, new CacheEntry(f.Size, File.GetLastWriteTimeUtc(local).Ticks, hash));
         }
+    }
+
+    /// <summary>
+    /// Writes a stream to a part file, reporting each chunk, and returns its SHA-256 as
+    /// lowercase hex.
+    /// </summary>
+    static async Task<string> WritePartAsync(Stream src, string part, byte[] buffer, Action<long> addBytes, CancellationToken ct) {
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        await using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024)) {
+            int n;
+            while ((n = await src.ReadAsync(buffer, ct)) > 0) {
+                await dst.WriteAsync(buffer.AsMemory(0, n), ct);
+                sha.AppendData(buffer, 0, n);
+                addBytes(n);
+            }
+        }
+        return Convert.ToHexStringLower(sha.GetHashAndReset());
     }
 
     /// <summary>
