@@ -3,7 +3,6 @@ using System.Formats.Tar;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace AAEmuLauncher.Tests;
@@ -89,13 +88,12 @@ public class PatcherTests
         using var empty = new Portal();
         Assert.Null(await On(empty, NewDir()).RunAsync(new Stages(), CancellationToken.None));
 
-        var manifest = Json(new Manifest("7", Client.Select(Entry).ToList()));
+        using var portal = Serving(Client);
         var notModified = 0;
-        using var portal = new Portal(async ctx =>
+        portal.Handle = async ctx =>
         {
-            var path = ctx.Request.Url!.AbsolutePath;
-            if (path != "/patch/manifest.json")
-                await Portal.Send(ctx.Response, 200, Client.Single(f => "/patch/files/" + f.Path == path).Bytes);
+            if (ctx.Request.Url!.AbsolutePath != "/patch/manifest.json")
+                await portal.Serve(ctx);
             else if (ctx.Request.Headers["If-None-Match"] == "\"m7\"")
             {
                 notModified++;
@@ -104,9 +102,9 @@ public class PatcherTests
             else
             {
                 ctx.Response.AddHeader("ETag", "\"m7\"");
-                await Portal.Send(ctx.Response, 200, manifest);
+                await portal.Serve(ctx);
             }
-        });
+        };
         var dir = NewDir();
         await On(portal, dir).RunAsync(new Stages(), CancellationToken.None);
 
@@ -156,21 +154,18 @@ public class PatcherTests
     {
         // A reply cut off halfway is a network error, and the next try fetches the file whole.
         var cut = 0;
-        using var flaky = new Portal(async ctx =>
+        using var flaky = Serving(Client);
+        flaky.Handle = async ctx =>
         {
-            var path = ctx.Request.Url!.AbsolutePath;
-            var bytes = path == "/patch/manifest.json"
-                ? Json(new Manifest("7", Client.Select(Entry).ToList()))
-                : Client.Single(f => "/patch/files/" + f.Path == path).Bytes;
-            if (path == "/patch/files/Bin64/archeage.exe" && Interlocked.Increment(ref cut) == 1)
+            if (ctx.Request.Url!.AbsolutePath != "/patch/files/Bin64/archeage.exe" || Interlocked.Increment(ref cut) > 1)
             {
-                ctx.Response.ContentLength64 = bytes.Length;
-                await ctx.Response.OutputStream.WriteAsync(bytes.AsMemory(0, 10));
-                ctx.Response.Abort();
+                await flaky.Serve(ctx);
                 return;
             }
-            await Portal.Send(ctx.Response, 200, bytes);
-        });
+            ctx.Response.ContentLength64 = Client[0].Bytes.Length;
+            await ctx.Response.OutputStream.WriteAsync(Client[0].Bytes.AsMemory(0, 10));
+            ctx.Response.Abort();
+        };
         var patcher = On(flaky, NewDir());
         Assert.Equal(3, await patcher.RunAsync(new Stages(), CancellationToken.None));
         Assert.Equal(Client[0].Bytes, File.ReadAllBytes(patcher.LocalPath(Client[0].Path)));

@@ -7,12 +7,11 @@ namespace AAEmuLauncher.Tests;
 
 /// <summary>
 /// The portal's web API, played by an HttpListener on 127.0.0.1. It serves Files by path and
-/// query, or hands every request to the handler it was made with.
+/// query, or hands every request to Handle when that is set.
 /// </summary>
 sealed class Portal : IDisposable
 {
     readonly HttpListener _listener = new();
-    readonly Func<HttpListenerContext, Task>? _handle;
 
     public Uri Address { get; } = new($"http://127.0.0.1:{FreePort()}/");
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
@@ -20,10 +19,12 @@ sealed class Portal : IDisposable
     public ConcurrentQueue<string> Requests { get; } = new();
     /// <summary>How long each reply waits before it is sent.</summary>
     public TimeSpan Delay { get; set; }
+    /// <summary>Answers every request in place of Files; Serve hands one back to them.</summary>
+    public Func<HttpListenerContext, Task>? Handle { get; set; }
 
     public Portal(Func<HttpListenerContext, Task>? handle = null)
     {
-        _handle = handle;
+        Handle = handle;
         _listener.Prefixes.Add(Address.ToString());
         _listener.Start();
         _ = ServeAsync();
@@ -42,15 +43,18 @@ sealed class Portal : IDisposable
                 await Task.Delay(Delay);
                 try
                 {
-                    await (_handle?.Invoke(ctx) ?? (Files.TryGetValue(ctx.Request.Url.PathAndQuery, out var body)
-                        ? Send(ctx.Response, 200, body)
-                        : Send(ctx.Response, 404, "")));
+                    await (Handle?.Invoke(ctx) ?? Serve(ctx));
                     ctx.Response.Close();
                 }
                 catch (HttpListenerException) { }
             });
         }
     }
+
+    public Task Serve(HttpListenerContext ctx) =>
+        Files.TryGetValue(ctx.Request.Url!.PathAndQuery, out var body)
+            ? Send(ctx.Response, 200, body)
+            : Send(ctx.Response, 404, "");
 
     public static async Task Send(HttpListenerResponse response, int status, byte[] body)
     {
