@@ -56,13 +56,15 @@ internal static class SelfUpdate
         status(L.T("UpdFound", info.Version));
         var fresh = Exe + ".new";
         // ResponseHeadersRead streams the exe to disk in 64 KiB chunks instead of buffering all of
-        // it in memory.
+        // it in memory. The headers and each chunk must come within 30 seconds, so a stalled
+        // download ends instead of hanging, while a slow one that keeps moving may take longer.
+        using (var stall = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
         using (var resp = await http.GetAsync("/launcher/BrareNex.exe",
-                                              HttpCompletionOption.ResponseHeadersRead))
+                                              HttpCompletionOption.ResponseHeadersRead, stall.Token))
         {
             resp.EnsureSuccessStatusCode();
             await using (var dst = File.Create(fresh))
-            await using (var src = await resp.Content.ReadAsStreamAsync())
+            await using (var src = await resp.Content.ReadAsStreamAsync(stall.Token))
             {
                 var total = resp.Content.Headers.ContentLength ?? 0;
                 var buffer = new byte[64 * 1024];
@@ -70,9 +72,10 @@ internal static class SelfUpdate
                 int shown = -1;
                 while (true)
                 {
-                    var n = await src.ReadAsync(buffer);
+                    var n = await src.ReadAsync(buffer, stall.Token);
                     if (n <= 0)
                         break;
+                    stall.CancelAfter(TimeSpan.FromSeconds(30));
                     await dst.WriteAsync(buffer.AsMemory(0, n));
                     got += n;
                     // For example, 20 971 520 of 41 943 040 bytes gives 50. Status changes only
