@@ -461,8 +461,8 @@ public partial class MainWindow : Window
     private bool UpdateInstallCheck()
     {
         // A null error means the folder is usable; the second output is the text shown about it.
-        var error = InstallTarget.Check(InstallPath.Text, out var weight);
-        InstallInfo.Text = weight;
+        var error = InstallTarget.Check(InstallPath.Text, out var info);
+        InstallInfo.Text = info;
         InstallError.Text = error ?? "";
         InstallError.Visibility = error == null ? Visibility.Collapsed : Visibility.Visible;
         InstallButton.IsEnabled = error == null;
@@ -480,9 +480,9 @@ public partial class MainWindow : Window
         var dialog = new OpenFolderDialog { Title = L.T("InstallTitle") };
         // The dialog opens at the typed folder if it exists, otherwise at its parent if that
         // exists.
-        var current = Path.GetDirectoryName(InstallPath.Text);
+        var parent = Path.GetDirectoryName(InstallPath.Text);
         if (Directory.Exists(InstallPath.Text)) dialog.InitialDirectory = InstallPath.Text;
-        else if (current != null && Directory.Exists(current)) dialog.InitialDirectory = current;
+        else if (parent != null && Directory.Exists(parent)) dialog.InitialDirectory = parent;
 
         if (dialog.ShowDialog(this) == true)
             InstallPath.Text = dialog.FolderName;
