@@ -337,10 +337,9 @@ public partial class MainWindow : Window
     private void OnPatchProgress(PatchProgress p)
     {
         Bar.Value = p.Fraction;
-        var stage = p.Stage;
         // Stage change is detected by comparing with the previous progress report, so the first
         // report of any stage always resets the speed counters.
-        if (stage != _lastStage)
+        if (p.Stage != _lastStage)
         {
             // A new stage - reset the speed (bytes for it have already been downloaded,
             // old speed has no meaning here) and don't get stuck on the previous stage's text.

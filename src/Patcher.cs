@@ -108,7 +108,7 @@ internal sealed partial class Patcher {
             // The manifest may come brotli-compressed on the wire; it is always stored expanded.
             await using (var src = resp.Content.Headers.ContentEncoding.Contains("br")
                 ? new BrotliStream(raw, CompressionMode.Decompress)
-                : (Stream)raw)
+                : raw)
             await using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024)) {
                 var buffer = new byte[64 * 1024];
                 int n;
