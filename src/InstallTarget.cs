@@ -58,7 +58,7 @@ internal static class InstallTarget
         info = L.T("FreeSpace", drive.Name.TrimEnd('\\'), drive.AvailableFreeSpace / (1024.0 * 1024 * 1024));
 
         // Если клиент уже установлен, свободное место не проверяем.
-        if (!File.Exists(Path.Combine(full, @"Bin64\archeage.exe")) && drive.AvailableFreeSpace < Required)
+        if (!File.Exists(Path.Combine(full, Config.GameExe)) && drive.AvailableFreeSpace < Required)
             return L.T("NoSpace");
 
         return null;

@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         ShowLogin();
     }
 
-    private void OnRegister(object sender, RoutedEventArgs e) => Open("https://www.game-portal.example/Register");
+    private void OnRegister(object sender, RoutedEventArgs e) => Open(Config.SiteUrl + "/Register");
     private void OnForgot(object sender, RoutedEventArgs e) => Open("https://discord.gg/your-invite");
 
     // ─────────── main screen ───────────
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         NewsEmpty.Visibility = news.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void OnAllNews(object sender, RoutedEventArgs e) => Open("https://www.game-portal.example/#chronicle");
+    private void OnAllNews(object sender, RoutedEventArgs e) => Open(Config.SiteUrl + "/#chronicle");
 
     private async Task RefreshStatusAsync()
     {
